@@ -11,10 +11,7 @@ using GameNetcodeStuff;
 
 namespace SmartEyelessDogs
 {
-    /// <summary>
-    /// These literals repeat the constants below and must be changed together.
-    /// </summary>
-    [BepInPlugin("com.eyelessdoghidingandshipfixes.lethalcompany", "EyelessDogHidingAndShipFixes", "1.0.2")]
+    [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
     public class SmartEyelessDogsPlugin : BaseUnityPlugin
     {
         internal static ManualLogSource Log;

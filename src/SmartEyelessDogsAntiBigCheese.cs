@@ -192,7 +192,7 @@ namespace SmartEyelessDogs
             StartOfRound sor = StartOfRound.Instance;
             int mask = sor != null ? sor.collidersAndRoomMaskAndDefault : 257;
             Vector3 playerPos = player.transform.position;
-            Vector3 playerHeadPos = playerPos + Vector3.up * 0.8f;
+            Vector3 playerCenterPos = playerPos + Vector3.up * 0.8f;
 
             // The snap radius is at least 0.5 m. The default 1.65 searches up to 3.3 m for the
             // nearest NavMesh point.
@@ -204,12 +204,12 @@ namespace SmartEyelessDogs
             if (NavMesh.SamplePosition(playerPos, out NavMeshHit navHit, snapRadius * 2f, dog.agent != null ? dog.agent.areaMask : NavMesh.AllAreas))
             {
                 float horizDist = Vector2.Distance(new Vector2(playerPos.x, playerPos.z), new Vector2(navHit.position.x, navHit.position.z));
-                float verticDist = Mathf.Abs(playerPos.y - navHit.position.y);
+                float verticalDist = Mathf.Abs(playerPos.y - navHit.position.y);
 
                 // If the dog's NavMesh is separated from the player's position by more than the reach radius horizontally,
                 // OR if the player is floating/stuck inside a ceiling separation layer (vertical gap > 1.75m project height),
                 // the dog cannot physically walk up to them or into their position to bite them.
-                if (horizDist > snapRadius || verticDist > 1.75f)
+                if (horizDist > snapRadius || verticalDist > 1.75f)
                 {
                     return true; // Block the bite: Player is wedged in an unreachable NavMesh region
                 }
@@ -222,7 +222,7 @@ namespace SmartEyelessDogs
 
             // CHECK 2: VOLUMETRIC PERPENDICULAR DOG-BODY WIDTH CLEARANCE (Solves "Big Cheese" Armored Narrow Columns)
             // Instead of a spherical radius check (which allows the dog's body to clip next to you as long as its head is visible),
-            // we cast orthogonal perpendicular rays (left/right/forward/back) from the player's exact head and center-of-mass positions.
+            // we cast orthogonal perpendicular rays (left/right/forward/back) from the player's center of mass and from a point on the dog's approach path.
             // If opposing walls are narrower than the dog's body diameter (2x clearance), the dog's body physically cannot touch the player!
             float dogRadius = Mathf.Max(0.25f, SmartEyelessDogsPlugin.MinDogClearanceRadius.Value);
             float minGapRequired = dogRadius * 2f; // e.g., 0.75f * 2 = 1.5m wide tunnel required!
@@ -231,7 +231,7 @@ namespace SmartEyelessDogs
             Vector3 dogCenter = dog.transform.position + Vector3.up * 0.8f;
             // Under 10 cm of horizontal separation there is no usable approach direction, so the
             // lateral checks are skipped.
-            Vector3 horizToPlayerDir = playerHeadPos - dogCenter;
+            Vector3 horizToPlayerDir = playerCenterPos - dogCenter;
             horizToPlayerDir.y = 0f;
 
             if (horizToPlayerDir.sqrMagnitude > 0.01f)
@@ -241,13 +241,13 @@ namespace SmartEyelessDogs
                 // -x).
                 Vector3 playerLateralAxis = new Vector3(playerHorizontalAxis.z, 0f, -playerHorizontalAxis.x); // 90 degree orthogonal axis
 
-                // Cast lateral axis through player's center-of-mass (head/torso). Measures total left-to-right clear span.
-                float gapWidthAtHead = MeasureClearGapWidth(playerHeadPos, playerLateralAxis, minGapRequired, mask, dog, player);
+                // Cast lateral axis through player's center-of-mass (torso). Measures total left-to-right clear span.
+                float gapWidthAtCenter = MeasureClearGapWidth(playerCenterPos, playerLateralAxis, minGapRequired, mask, dog, player);
                 // Cast lateral axis through a point on the approach path, 70% of the way from the dog toward the player.
-                Vector3 playerWaistPos = Vector3.Lerp(dogCenter, playerHeadPos, 0.7f);
-                float gapWidthAtWaist = MeasureClearGapWidth(playerWaistPos, playerLateralAxis, minGapRequired, mask, dog, player);
+                Vector3 approachPathPos = Vector3.Lerp(dogCenter, playerCenterPos, 0.7f);
+                float gapWidthOnApproach = MeasureClearGapWidth(approachPathPos, playerLateralAxis, minGapRequired, mask, dog, player);
 
-                if (gapWidthAtHead < minGapRequired || gapWidthAtWaist < minGapRequired)
+                if (gapWidthAtCenter < minGapRequired || gapWidthOnApproach < minGapRequired)
                 {
                     return true; // Player body core is squeezed inside a column or opposing walls narrower than dog body width!
                 }
@@ -263,12 +263,12 @@ namespace SmartEyelessDogs
             };
 
             // Each axis is measured both ways, so four axes cover eight directions around the
-            // head.
+            // player's center.
             int blockedDirections = 0;
 
             foreach (Vector3 dir in castDirs)
             {
-                float horizGap = MeasureClearGapWidth(playerHeadPos, dir, minGapRequired, mask, dog, player);
+                float horizGap = MeasureClearGapWidth(playerCenterPos, dir, minGapRequired, mask, dog, player);
                 // Walls must be found on both opposite sides for this to count. The threshold is
                 // 0.75 of the required gap, which is 1.125 m at the default radius, and is looser
                 // than the lateral check above.
@@ -540,9 +540,9 @@ namespace SmartEyelessDogs
             // ID 12345 gives 12345 % 5 = 0, so the lateral offset is -1.7 m, and 12345 % 3 = 0, so
             // the distance is 1.6 m. Lateral slots run from -1.7 to +1.7 m and distances are 1.6,
             // 2.15 or 2.7 m, so dogs whose IDs match mod 15 share a spot.
-            int indexPlus = Mathf.Abs(dog.GetInstanceID());
-            float offsetLateral = (indexPlus % 5 - 2) * 0.85f; 
-            float offsetDistance = 1.6f + (indexPlus % 3) * 0.55f;
+            int absoluteInstanceId = Mathf.Abs(dog.GetInstanceID());
+            float offsetLateral = (absoluteInstanceId % 5 - 2) * 0.85f; 
+            float offsetDistance = 1.6f + (absoluteInstanceId % 3) * 0.55f;
 
             Vector3 crowdTarget = outsideDoorPos + awayFromShip * offsetDistance + lateralSpread * offsetLateral;
 
@@ -647,10 +647,10 @@ namespace SmartEyelessDogs
             Vector3 shipCenterIn = sor.middleOfShipNode != null ? sor.middleOfShipNode.position : (sor.shipInnerRoomBounds != null ? sor.shipInnerRoomBounds.bounds.center : sor.transform.position);
             // The vector points from the ship center to the door, so the hearing cone opens
             // outward from the doorway.
-            Vector3 inwardDoorDir = doorPos - shipCenterIn;
-            inwardDoorDir.y = 0f;
-            if (inwardDoorDir.sqrMagnitude < 0.01f) return false;
-            inwardDoorDir.Normalize();
+            Vector3 outwardDoorDir = doorPos - shipCenterIn;
+            outwardDoorDir.y = 0f;
+            if (outwardDoorDir.sqrMagnitude < 0.01f) return false;
+            outwardDoorDir.Normalize();
 
             Vector3 dogToDoor = dogPos - doorPos;
             float distToDoor = dogToDoor.magnitude;
@@ -662,7 +662,7 @@ namespace SmartEyelessDogs
             // A dog within 10 cm of the door horizontally always hears.
             if (dogToDoor.sqrMagnitude < 0.01f) return true;
 
-            float angleFromDoor = Vector3.Angle(inwardDoorDir, dogToDoor.normalized);
+            float angleFromDoor = Vector3.Angle(outwardDoorDir, dogToDoor.normalized);
             // The default 65 gives a 130 degree cone. Values of 180 or more admit every dog within
             // 8.5 m.
             return angleFromDoor <= SmartEyelessDogsPlugin.ShipDoorHearingConeAngle.Value;

@@ -509,7 +509,7 @@ namespace SmartEyelessDogs
                     dog.agent.velocity = Vector3.zero;
                     // The dog is warped only when a NavMesh point lies within 4 m of the crowd
                     // spot. Otherwise it keeps its position and is only sent a destination.
-                    if (NavMesh.SamplePosition(exteriorCrowdPos, out NavMeshHit navHit, 4.0f, -1))
+                    if (NavMesh.SamplePosition(exteriorCrowdPos, out NavMeshHit navHit, 4.0f, NavMesh.AllAreas))
                     {
                         dog.agent.Warp(navHit.position);
                     }
@@ -558,7 +558,7 @@ namespace SmartEyelessDogs
 
             // The point is snapped to the NavMesh within 5 m. If nothing is found, the raw point
             // is returned and may lie off the mesh.
-            if (NavMesh.SamplePosition(crowdTarget, out NavMeshHit navHit, 5.0f, -1))
+            if (NavMesh.SamplePosition(crowdTarget, out NavMeshHit navHit, 5.0f, NavMesh.AllAreas))
             {
                 return navHit.position;
             }

@@ -62,11 +62,9 @@ namespace SmartEyelessDogs
         private static readonly HashSet<int> DogsInsideShipIds = new HashSet<int>();
         private static float _lastShipCountUpdateTime = 0f;
 
-        // Game's default private fields, accessed via reflection
+        // Game's default private fields, accessed via reflection. Each field is looked up once. A
+        // null result disables only the lunge reset that uses it.
         private static readonly FieldInfo InLungeField = AccessTools.Field(typeof(MouthDogAI), "inLunge");
-        /// <summary>
-        /// Each field is looked up once. A null result disables only the lunge reset that uses it.
-        /// </summary>
         private static readonly FieldInfo EndingLungeField = AccessTools.Field(typeof(MouthDogAI), "endingLunge");
         private static readonly FieldInfo LungeCooldownField = AccessTools.Field(typeof(MouthDogAI), "lungeCooldown");
 
@@ -227,7 +225,7 @@ namespace SmartEyelessDogs
             float dogRadius = Mathf.Max(0.25f, SmartEyelessDogsPlugin.MinDogClearanceRadius.Value);
             float minGapRequired = dogRadius * 2f; // e.g., 0.75f * 2 = 1.5m wide tunnel required!
 
-            // Vantage point 1: From dog's mouth/body center horizontally towards player's center-of-mass (0.8f)
+            // From dog's mouth/body center horizontally towards player's center-of-mass (0.8f)
             Vector3 dogCenter = dog.transform.position + Vector3.up * 0.8f;
             // Under 10 cm of horizontal separation there is no usable approach direction, so the
             // lateral checks are skipped.

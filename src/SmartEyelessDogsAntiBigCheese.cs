@@ -579,15 +579,13 @@ namespace SmartEyelessDogs
             StartOfRound sor = StartOfRound.Instance;
             if (sor == null) return true;
 
-            bool noiseInsideShip = IsPositionInsideShip(noisePosition);
-            if (!noiseInsideShip)
+            if (!IsPositionInsideShip(noisePosition))
             {
                 return true;
             }
 
             // Only position decides this, not the isInsidePlayerShip flag.
-            bool dogInsideShip = IsPositionInsideShip(__instance.transform.position);
-            if (dogInsideShip)
+            if (IsPositionInsideShip(__instance.transform.position))
             {
                 return true;
             }
